@@ -545,6 +545,8 @@ namespace Velneto.RetailPlatform.BluetoothCapture
             // and the partial file is deleted.
             if (lStatus != BT_STATUS_PENDING)
             {
+                // Increment internal counter to track dropped links
+                m_sessionDisconnectCounter += 1;
                 // Only WirelessObjectError is null-checked here. A null
                 // WirelessObjectReceiveComplete throws and ends up in the catch below.
                 if (null != WirelessObjectError)
@@ -861,10 +863,10 @@ namespace Velneto.RetailPlatform.BluetoothCapture
 
         private string GetHotFolderFilePath(string fileName)
         {
-            // GetFullPath normalises the folder, and the trailing backslash makes the prefix test
-            // stop at a folder boundary. A folder named "X:\Pics" then does not match a sibling
-            // such as "X:\Pics2".
-            string folder = Path.GetFullPath(InputDrives + ":\\" + FileFolders + "\\");
+            // GetFullPath normalises the folder, and the trailing separator (a backslash on
+            // Windows) makes the prefix test stop at a folder boundary. A folder named "X:\Pics"
+            // then does not match a sibling such as "X:\Pics2".
+            string folder = Path.GetFullPath(InputDrives + ":\\" + FileFolders + Path.DirectorySeparatorChar);
             // The file name comes from the phone. A name like "..\..\boot.ini" resolves outside
             // the hot folder, fails the StartsWith test and yields null, so the callers skip the
             // delete. GetFullPath can also throw on names with invalid characters, and every
