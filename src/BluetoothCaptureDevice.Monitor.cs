@@ -24,14 +24,14 @@ namespace Velneto.RetailPlatform.BluetoothCapture
                 if (status != (int)BtStatus.SUCCESS)
                 {
                     _eventLogger.LogErr("StartWirelessMonitor: SS1 Initialize returned {0}, no Bluetooth session is started.", status);
-                    _ssCommon = null;
+                    ReleaseSS1Stack();
                     return;
                 }
             }
             catch (Exception ex)
             {
                 _eventLogger.LogErr("StartWirelessMonitor: error creating SS1BluetoothCOMAPIClass. Exception = {0}", ex);
-                _ssCommon = null;
+                ReleaseSS1Stack();
                 return;
             }
 
@@ -64,9 +64,15 @@ namespace Velneto.RetailPlatform.BluetoothCapture
             _ssCommon.OnGeneralInquiryComplete -= OnGeneralInquiryComplete;
             _ssCommon.OnNameDiscoveryCompleteString -= OnNameDiscoveryCompleteString;
             _ssCommon.OnInquiryCancelled -= OnInquiryCancelled;
+            ReleaseSS1Stack();
+        }
+
+        // As after the dongle check: no COM reference to the stack is left alive. A release that
+        // fails (no object, or not a COM object) is ignored.
+        private void ReleaseSS1Stack()
+        {
             try
             {
-                // As after the dongle check: no COM reference to the stack is left alive.
                 Marshal.FinalReleaseComObject(_ssCommon);
             }
             catch

@@ -109,8 +109,10 @@ namespace Velneto.RetailPlatform.BluetoothCapture
             // 2\	Get device specific info
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select Manufacturer from Win32_PNPEntity where Service='SS1BTUSB'");
-                foreach (ManagementObject queryObj in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select Manufacturer from Win32_PNPEntity where Service='SS1BTUSB'"))
+                using (ManagementObjectCollection queryObjects = searcher.Get())
+                foreach (ManagementObject queryObj in queryObjects)
+                using (queryObj)
                 {
                     //PropertyDataCollection:
                     PropertyDataCollection properties = queryObj.Properties;
@@ -199,6 +201,11 @@ namespace Velneto.RetailPlatform.BluetoothCapture
                 string s = "Error creating SS1BluetoothCOMAPIClass, exception = ";
                 s += err.ToString();
                 _eventLogger.LogEvent(EventSeverity.Error, EventCategory.DeviceStatus, s);
+            }
+            finally
+            {
+                // A failed Initialize, or a throw, leaves the object behind: release it too.
+                ReleaseSS1Stack();
             }
         }
 
@@ -919,11 +926,13 @@ namespace Velneto.RetailPlatform.BluetoothCapture
                 string adapterModel = null;
                 string[] hardwareIDs = null;
 
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select HardwareID from Win32_PNPEntity where Service='SS1BTUSB'");
                 string outAdapterInfo;
 
                 // we should only find the one adapter we're interested in...
-                foreach (ManagementObject queryObj in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select HardwareID from Win32_PNPEntity where Service='SS1BTUSB'"))
+                using (ManagementObjectCollection queryObjects = searcher.Get())
+                foreach (ManagementObject queryObj in queryObjects)
+                using (queryObj)
                 {
                     PropertyDataCollection properties = queryObj.Properties;
                     foreach (PropertyData prop in properties)

@@ -1,7 +1,8 @@
 // Stand-in for System.Management (WMI), a Windows service: the served package only throws
 // PlatformNotSupportedException off Windows. It answers "Select <props> from Win32_PNPEntity
 // [where <prop>='<value>']" from the table of PnP entities below, where the plugged-in
-// stand-in Bluetooth dongle is a row.
+// stand-in Bluetooth dongle is a row. None of its objects holds a WMI handle: Dispose has nothing
+// to release.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -16,7 +17,7 @@ namespace System.Management
         public static readonly List<Dictionary<string, object>> Rows = new List<Dictionary<string, object>>();
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private static readonly Regex Query = new Regex(
             @"^\s*select\s+(?<props>.+?)\s+from\s+(?<class>\w+)(\s+where\s+(?<where>\w+)\s*=\s*'(?<value>[^']*)')?\s*$",
@@ -29,14 +30,14 @@ namespace System.Management
             _query = query;
         }
 
-        public List<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
             Match match = Query.Match(_query);
             if (!match.Success || !match.Groups["class"].Value.Equals("Win32_PNPEntity", StringComparison.OrdinalIgnoreCase))
                 throw new NotSupportedException("Only 'Select ... from Win32_PNPEntity [where Prop='value']' is answered: " + _query);
 
             string[] props = match.Groups["props"].Value.Split(',').Select(p => p.Trim()).ToArray();
-            List<ManagementObject> found = new List<ManagementObject>();
+            ManagementObjectCollection found = new ManagementObjectCollection();
             foreach (Dictionary<string, object> row in PnpEntities.Rows)
             {
                 if (match.Groups["where"].Success &&
@@ -52,9 +53,20 @@ namespace System.Management
         {
             return row.FirstOrDefault(cell => cell.Key.Equals(name, StringComparison.OrdinalIgnoreCase)).Value;
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObject
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose()
+        {
+        }
+    }
+
+    public class ManagementObject : IDisposable
     {
         public ManagementObject(PropertyDataCollection properties)
         {
@@ -62,6 +74,10 @@ namespace System.Management
         }
 
         public PropertyDataCollection Properties { get; }
+
+        public void Dispose()
+        {
+        }
     }
 
     public class PropertyDataCollection : IEnumerable<PropertyData>

@@ -36,6 +36,10 @@ namespace Velneto.RetailPlatform.BluetoothCapture.Tests
 
             Assert.Equal(DeviceStatusCode.NotFound, _device.ErrorCode);
             Assert.False(_device.DeviceHealthy);
+
+            // The failed check holds no stack object: stopping ends no session.
+            _device.StopServer();
+            Assert.False(Directory.Exists(AlertFolder));
         }
 
         [Fact]
