@@ -68,9 +68,11 @@ namespace Velneto.RetailPlatform.BluetoothCapture
         }
 
         // As after the dongle check: no COM reference to the stack is left alive. A release that
-        // fails (no object, or not a COM object) is ignored.
+        // fails (not a COM object) is ignored.
         private void ReleaseSS1Stack()
         {
+            if (null == _ssCommon)
+                return;
             try
             {
                 Marshal.FinalReleaseComObject(_ssCommon);
