@@ -474,8 +474,8 @@ namespace Velneto.RetailPlatform.BluetoothCapture
             {
                 return _ssCommon.SecurityMode3(0, 0);
             }
-            // Without a COM object this returns 1, the same value as BtStatus.FAILED.
-            return 1; //BT_STATUS_FAILED
+            // Without a COM object this returns BtStatus.FAILED.
+            return (int)BtStatus.FAILED;
         }
 
         public bool GetBTDeviceInfo(int index, out DeviceClass classOfDevice, out int deviceHandle)
