@@ -219,16 +219,13 @@ namespace Velneto.RetailPlatform.BluetoothCapture
             try
             {
                 // get the path to the input folders
-                string sInputDrives = Cfg.GetString(PrivateConfigurationKey, "Drive");
-                InputDrives = sInputDrives;
+                InputDrives = Cfg.GetString(PrivateConfigurationKey, "Drive");
 
                 // get the name of the input folder
-                string sFileFolders = Cfg.GetString(PrivateConfigurationKey, FOLDER_NAMES);
-                FileFolders = sFileFolders;
+                FileFolders = Cfg.GetString(PrivateConfigurationKey, FOLDER_NAMES);
 
                 // get our friendly name
-                string sKioskFriendlyName = Cfg.GetString(ValueConfigurationKey, BLUETOOTH_BROADCAST_NAME);
-                m_KioskFriendlyName = sKioskFriendlyName;
+                m_KioskFriendlyName = Cfg.GetString(ValueConfigurationKey, BLUETOOTH_BROADCAST_NAME);
 
                 _configLoaded = true;
             }
@@ -243,8 +240,7 @@ namespace Velneto.RetailPlatform.BluetoothCapture
         public override string GetMediaType()
         {
             // Return the common media type for all drives on this device.
-            string sMediaType = Cfg.GetString(PrivateConfigurationKey, INPUT_MEDIA_TYPE);
-            return sMediaType;
+            return Cfg.GetString(PrivateConfigurationKey, INPUT_MEDIA_TYPE);
         }
 
 
