@@ -351,32 +351,32 @@ namespace Velneto.RetailPlatform.BluetoothCapture
 
         #region SS1Bluetooth Interface
 
-        private void GetObject(int x)
+        private void GetObject(int accept)
         {
             if (null != _ssCommon)
             {
-                _ssCommon.GetObject(x);
-                if (1 == x)
+                _ssCommon.GetObject(accept);
+                if (1 == accept)
                 {
                     _eventLogger.LogEvent(EventSeverity.Information, EventCategory.DeviceStatus, "BluetoothCaptureDevice::GetObject called - transfer accepted.");
                 }
-                else if (1 != x)
+                else
                 {
                     _eventLogger.LogEvent(EventSeverity.Error, EventCategory.DeviceStatus, "BluetoothCaptureDevice::GetObject called - transfer not accepted.");
                 }
             }
         }
 
-        private void ApproveTransfer(int x)
+        private void ApproveTransfer(int accept)
         {
             if (null != _ssCommon)
             {
-                _ssCommon.ApproveTransfer(x);
-                if (1 == x)
+                _ssCommon.ApproveTransfer(accept);
+                if (1 == accept)
                 {
                     _eventLogger.LogEvent(EventSeverity.Information, EventCategory.DeviceStatus, "BluetoothCaptureDevice::ApproveTransfer called - transfer accepted.");
                 }
-                else if (1 != x)
+                else
                 {
                     _eventLogger.LogEvent(EventSeverity.Error, EventCategory.DeviceStatus, "BluetoothCaptureDevice::ApproveTransfer called - transfer not accepted.");
                 }
